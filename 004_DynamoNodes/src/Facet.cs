@@ -1,0 +1,16 @@
+using Dynamo.Models;
+using Dynamo.Nodes;
+using DynamoUnits;
+
+namespace Dynamo.Nodes
+{
+    /// <summary>
+    /// Kept as an empty type so older graphs referring to it still load.
+    /// </summary>
+    public class Facet
+    {
+        public Facet() {}
+
+
+    };
+}
