@@ -13,6 +13,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.CodeDom.Compiler;
 using System.ComponentModel;
+using Autodesk.RaaS.Service.Mini;
 
 namespace RevitRaaS
 {
@@ -53,6 +54,7 @@ namespace RevitRaaS
             string parameters = SignUrl(adServiceUI, url, HttpMethod.Post);
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url + parameters);
             req.Method = "POST";
+            req.ContentLength = 0;
             req.Headers.Add("x-ads-name", HttpUtility.UrlEncode(folderName));
 
             if (metadata != null)
@@ -235,7 +237,7 @@ namespace RevitRaaS
             return null;
         }
 
-        private static string SignUrl(AdWebServicesBase adServiceUI, string url,
+        internal static string SignUrl(AdWebServicesBase adServiceUI, string url,
            HttpMethod method)
         {
             if (!adServiceUI.IsLoggedIn())

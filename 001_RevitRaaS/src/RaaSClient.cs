@@ -118,7 +118,7 @@ namespace RevitRaaS
         {
             // An unsaved document has an empty PathName, so File.Exists is false. A document whose
             // file has since been deleted also counts as unsaved.
-            return this.CurrentDocument != null && File.Exists(this.CurrentDocument.PathName);
+            return this.CurrentDocument != null && System.IO.File.Exists(this.CurrentDocument.PathName);
         }
 
         public Result ExportCurrentDocumentToSpd(ref string pathToSPDFile,
@@ -176,7 +176,7 @@ namespace RevitRaaS
                 export3DViewsResult = -1;
             }
             
-            if (export3DViewsResult != 0 || !File.Exists(pathToSPDFile))
+            if (export3DViewsResult != 0 || !System.IO.File.Exists(pathToSPDFile))
             {
                 return Result.MakeError("SPD export failed. Check you have permissions.");
             }
@@ -235,7 +235,7 @@ namespace RevitRaaS
                 // present, Render otherwise. Jobs are created before the upload, so if the upload
                 // fails there is still something to mark as an error.
                 submittedJobs.AddRange(header.Scenes[0].Renderings.Select(jobpair => new RaasJob(jobpair.ImageInfo.Render.RenderCameraName, "", 
-                    jobpair.ImageInfo.Energy != null ? RaasJob.JobType.Energy : RaasJob.JobType.Render, header, monitor)
+                    jobpair.ImageInfo.Energy != null ? RaasJob.JobType.Daylighting : RaasJob.JobType.Rendering, header, monitor)
                     {                    
                         CurrentCompletionState =  JobMonitor.JobBase.CompletionState.Initializing,
                         Progress = 0.0f,
@@ -358,7 +358,7 @@ namespace RevitRaaS
             // must already be set. Id pairing is by position, the same as in
             // UploadAndSubmitRender.
             var submittedJobs = header.Scenes[0].Renderings
-                .Select(jobpair => new RaasJob(jobpair.ImageInfo.Render.RenderCameraName,"", jobpair.ImageInfo.Energy != null ? RaasJob.JobType.Energy : RaasJob.JobType.Render, header, null)
+                .Select(jobpair => new RaasJob(jobpair.ImageInfo.Render.RenderCameraName,"", jobpair.ImageInfo.Energy != null ? RaasJob.JobType.Daylighting : RaasJob.JobType.Rendering, header, null)
                     {                    
                         CurrentCompletionState =  JobMonitor.JobBase.CompletionState.Initializing,
                         Progress = 0.0f,
@@ -410,7 +410,7 @@ namespace RevitRaaS
                 submittedJobs.ForEach(x => x.UpdateStatus(true, null, statusCallback));
                 
                 // Break if all finished, or one errored
-                if (submittedJobs.All(x => x.CurrentCompletionState == JobMonitor.JobBase.CompletionState.Complete))
+                if (submittedJobs.All(x => x.CurrentCompletionState == JobMonitor.JobBase.CompletionState.Finished))
                 {
                     break;
                 }

@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using Autodesk.Revit;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Autodesk.RaaS.API;
 using Autodesk.RaaS.Service.Mini;
-using Autodesk.RaaS.ImageService.Sdk.Http;
 
-using Autodesk.Revit.DB.ExtensibleStorage;
 using JobMonitor;
-using Autodesk.SPDExporter;
 using Microsoft.Practices.Prism.Commands;
 using System.Windows.Threading;
 using System.Net;
@@ -28,7 +24,7 @@ namespace RevitRaaS
 
     private long _lastUpdate = 0;
 
-    private static string deliveryFolder;
+    private static string deliveryFolder = System.IO.Path.GetTempPath();
     private DelegateCommand _removeCommand;
     private DelegateCommand _toggleShowingDataCommand;
     private string _fullImageRemoteUrl;

@@ -3,12 +3,8 @@ using System.Collections.Generic;
 using Autodesk.Revit;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Autodesk.RaaS.API;
 using Autodesk.RaaS.Service.Mini;
-using Autodesk.RaaS.ImageService.Sdk.Http;
 
-using Autodesk.Revit.DB.ExtensibleStorage;
-using Autodesk.SPDExporter;
 using System.Runtime.Serialization;
 using Microsoft.Practices.Prism.Commands;
 using System.Windows.Threading;

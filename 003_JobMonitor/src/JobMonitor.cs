@@ -34,10 +34,13 @@ namespace JobMonitor
             Rendering,
             Error,
             Unknown,
-            Complete,
+            Finished,
             Uploading,
             Downloading,
-            Canceled
+            Cancelled,
+            Initializing,
+            Scheduled,
+            Pending
         }
 
         private string _name = "";

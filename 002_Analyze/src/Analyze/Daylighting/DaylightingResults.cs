@@ -4,7 +4,6 @@ using System.Drawing;
 // DS API
 using Autodesk.DesignScript.Runtime;
 using Autodesk.DesignScript.Geometry;
-using Autodesk.DesignScript.Interfaces;
 using DSCore;
 
 using System.Collections.Generic; // For IEnumerable
@@ -16,7 +15,6 @@ using SDF;
 using Color = DSCore.Color;
 
 using RevitRaaS;
-using RevitRaaS.ViewModels;
 
 namespace Analyze.Daylighting
 {
@@ -41,7 +39,7 @@ namespace Analyze.Daylighting
             {
                 throw new ArgumentNullException("path");
             }
-            if (!File.Exists(path))
+            if (!System.IO.File.Exists(path))
             {
                 throw new ArgumentException("\"" + path + "\" is not a valid path.");
             }

@@ -1,10 +1,8 @@
 using Dynamo.Models;
-using Dynamo.Visualization;
 using System;
 using RevitRaaS;
 using RevitServices.Persistence;
 using Environment = RevitRaaS.Environment;
-using Figure = JobMonitor.RenderFigure;
 using Autodesk.DesignScript.Runtime;
 
 namespace Analyze.Render

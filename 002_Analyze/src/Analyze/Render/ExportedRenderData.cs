@@ -5,15 +5,12 @@ using System.Windows.Controls;
 using System.Windows;
 
 using Autodesk.DesignScript.Geometry;
-using Autodesk.DesignScript.Interfaces;
 using Autodesk.DesignScript.Runtime;
 using RevitServices.Persistence;
-using RevitServices.Transactions;
 
 using Autodesk.Revit.DB;
 
 using RevitRaaS;
-using RevitRaaS.ViewModels;
 
 namespace Analyze.Render
 {

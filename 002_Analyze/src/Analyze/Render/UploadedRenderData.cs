@@ -4,15 +4,12 @@ using System.Windows;
 using System.IO;
 
 using Autodesk.DesignScript.Geometry;
-using Autodesk.DesignScript.Interfaces;
 using Autodesk.DesignScript.Runtime;
 using RevitServices.Persistence;
-using RevitServices.Transactions;
 
 using Autodesk.Revit.DB;
 
 using RevitRaaS;
-using RevitRaaS.ViewModels;
 
 namespace Analyze.Render
 {
@@ -38,7 +35,7 @@ namespace Analyze.Render
             // The login check runs before the file check, so a logged-out user is stopped by the
             // login handling even if the file is missing.
             CloudRendering.ConfirmLogin(client);
-            if (!File.Exists(path))
+            if (!System.IO.File.Exists(path))
             {
                 throw new ArgumentException("The path does not exist!");
             }
