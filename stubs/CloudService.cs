@@ -181,7 +181,7 @@ namespace Autodesk.RaaS.Service.Mini
             }
             if (path == "/rendering/email")
             {
-                EmailNotices.Add(request.QueryString["user"] + " " + request.QueryString["notify"]);
+                EmailNotices.Add(header["UserId"] + " " + header["Notify"]);
                 return Json(new JObject());
             }
             var job = jobs[parts.Length > 3 ? parts[3] : ""];
