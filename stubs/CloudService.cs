@@ -108,11 +108,7 @@ namespace Autodesk.RaaS.Service.Mini
                         body = memory.ToArray();
                     }
                     string contentType;
-                    byte[] reply;
-                    lock (jobs)
-                    {
-                        reply = Handle(context.Request, body, response, out contentType);
-                    }
+                    byte[] reply = Handle(context.Request, body, response, out contentType);
                     response.ContentType = contentType;
                     response.ContentLength64 = reply.Length;
                     response.OutputStream.Write(reply, 0, reply.Length);

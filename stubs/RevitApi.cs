@@ -1,7 +1,6 @@
 // Stand-in for the CAD host's API (Autodesk.Revit, .DB, .UI, .DB.SPD), written from the callers in this
 // repository: a document with a path and 3D views, the UI application and document, the web-services
 // sign-in with URL signing, and the scene exporter. Not the host's real API.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -49,10 +48,6 @@ namespace Autodesk.Revit
         public string SignRequest(string url, List<RequestParam> parameters, HttpMethod method, ParsingMode mode,
             string consumerKey, string consumerSecret)
         {
-            if (!LoggedIn)
-            {
-                throw new InvalidOperationException("Not signed in.");
-            }
             string token = HttpUtility.UrlEncode(UserName);
             string signature = (method + " " + url + " " + token + " " + consumerSecret).GetHashCode().ToString("x8");
             return "?oauth_consumer_key=" + HttpUtility.UrlEncode(consumerKey) + "&oauth_token=" + token +

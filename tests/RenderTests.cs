@@ -106,15 +106,19 @@ namespace Tests
         }
 
         [Fact]
-        public void UploadSubmitAndAwaitRenderMarksUnpaidJobsInError()
+        public void UploadSubmitAndAwaitRenderMarksFailedJobsInError()
         {
             Host.Reset();
             var client = new RaaSClient(Host.Application);
+            var spd = ExportedRenderData.Export("A").OutputFileName;
+            Func<string, RaasJob> submit = path => client.UploadSubmitAndAwaitRender(path, Header(client, Render("A")), false, 5).Single();
 
-            var jobs = client.UploadSubmitAndAwaitRender(ExportedRenderData.Export("A").OutputFileName, Header(client, Render("A")), false, 5);
-
-            Assert.Equal(RaasJob.CompletionState.Error, jobs.Single().CurrentCompletionState);
-            Assert.Equal("Quota unavailable!  You need more credits.", jobs.Single().Message);
+            var unpaid = submit(spd);
+            Assert.Equal(RaasJob.CompletionState.Error, unpaid.CurrentCompletionState);
+            Assert.Equal("Quota unavailable!  You need more credits.", unpaid.Message);
+            Assert.StartsWith("Upload failure: ", submit(spd + ".missing").Message);
+            Autodesk.Revit.AdWebServicesBase.GetInstance().LoggedIn = false;
+            Assert.Equal("Authentication failure: You are not signed in.", submit(spd).Message);
         }
 
         [Fact]
