@@ -28,8 +28,6 @@ namespace Autodesk.Revit
             return instance;
         }
 
-        public string UserName { get; set; } = "user";
-
         public bool LoggedIn { get; set; }
 
         public bool IsLoggedIn()
@@ -39,7 +37,7 @@ namespace Autodesk.Revit
 
         public string GetUserNameW()
         {
-            return UserName;
+            return "user";
         }
 
         /// <summary>
@@ -48,7 +46,7 @@ namespace Autodesk.Revit
         public string SignRequest(string url, List<RequestParam> parameters, HttpMethod method, ParsingMode mode,
             string consumerKey, string consumerSecret)
         {
-            string token = HttpUtility.UrlEncode(UserName);
+            string token = HttpUtility.UrlEncode(GetUserNameW());
             string signature = (method + " " + url + " " + token + " " + consumerSecret).GetHashCode().ToString("x8");
             return "?oauth_consumer_key=" + HttpUtility.UrlEncode(consumerKey) + "&oauth_token=" + token +
                 "&oauth_signature=" + signature;
