@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace Dynamo.Models
 {
-    public class DynamoLogger
+    public class Logger
     {
         public List<string> Lines { get; } = new List<string>();
 
@@ -19,16 +19,16 @@ namespace Dynamo.Models
         }
     }
 
-    public class DynamoRunner
+    public class Runner
     {
         public bool Running { get; set; }
     }
 
     public class DynamoModel
     {
-        public DynamoLogger Logger { get; } = new DynamoLogger();
+        public Logger Logger { get; } = new Logger();
 
-        public DynamoRunner Runner { get; } = new DynamoRunner();
+        public Runner Runner { get; } = new Runner();
 
         public bool RunEnabled { get; set; } = true;
 
