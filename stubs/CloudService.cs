@@ -160,7 +160,7 @@ namespace Autodesk.RaaS.Service.Mini
                 var text = Latin1.GetString(body);
                 string boundary = "--" + request.ContentType.Split(new[] { "boundary=" }, StringSplitOptions.None)[1];
                 int start = text.IndexOf("\r\n\r\n", text.IndexOf(boundary, StringComparison.Ordinal), StringComparison.Ordinal) + 4;
-                int end = text.LastIndexOf("\r\n" + boundary, StringComparison.Ordinal);
+                int end = text.LastIndexOf("\r\n" + boundary + "--", StringComparison.Ordinal);
                 var name = Regex.Match(text, "filename=\"([^\"]*)\"").Groups[1].Value;
                 var file = Store(files, name, folder, body.Skip(start).Take(end - start).ToArray());
                 response.Headers.Add("x-ads-id", folder);
@@ -239,6 +239,13 @@ namespace Autodesk.RaaS.Service.Mini
             if (!files.TryGetValue(fileUri.Substring(fileUri.LastIndexOf('/') + 1), out scene) || !fileUri.StartsWith(Location))
             {
                 throw new ArgumentException("The scene file is not in storage: " + fileUri);
+            }
+            // A rendering's storage folder must be a storage URL; an empty one means the service's default.
+            var folder = Renderings(header).Select(r => (string)r["ImageInfo"]["Storage"]["StorageFolderUrl"])
+                .FirstOrDefault(f => !string.IsNullOrEmpty(f) && !f.StartsWith(Location + "/storage/"));
+            if (folder != null)
+            {
+                throw new ArgumentException("The output folder is not in storage: " + folder);
             }
             if (Quota >= 0)
             {

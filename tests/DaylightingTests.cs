@@ -51,7 +51,7 @@ namespace Tests
             var results = DaylightingResults.Parse(Grid(3, 2));
 
             Assert.Equal(new uint[] { 3, 2 }, results.Resolution);
-            Assert.Equal("DaylightingData (XResolution = 3, YResolution = 2))", results.ToString());
+            Assert.Equal("DaylightingData (XResolution = 3, YResolution = 2)", results.ToString());
             Assert.Equal(Enumerable.Range(0, 6).Select(n => 10000.0 * n), results.IlluminanceValues().Select(i => i.R));
             Assert.Equal(Enumerable.Range(0, 6).Select(n => 30000.0 * n), results.IlluminanceValues().Select(i => i.B));
             Assert.Equal(Enumerable.Range(0, 6).Select(n => (double)n), results.Normals().Select(v => v.Z));

@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Threading;
 using Analyze.Daylighting;
 using Analyze.Render;
 using Xunit;
@@ -39,20 +41,23 @@ namespace Tests
         {
             var environment = RenderingEnvironment.BySkyModelLocationDate(sky, 1.5, -2, date);
             var job = CloudDaylightingJob.ByViewNameDivisionsGridBoundary("B", 150, 160, Point.ByCoordinates(0, 0, 1),
-                Point.ByCoordinates(10, 0, 1), Point.ByCoordinates(0, 20, 1), environment);
+                Point.ByCoordinates(10.5, 0, 1), Point.ByCoordinates(0, 20, 1), environment);
             Assert.Equal("energy", job.InternalRendering.ImageInfo.Render.RenderingType);
             Assert.Equal(160, job.InternalRendering.ImageInfo.ImageParams.RenderResolutionY);
             return job.InternalRendering.ImageInfo.Energy;
         }
 
         [Fact]
-        public void DaylightJobCarriesEnvironmentAndSensor()
+        public void DaylightJobCarriesEnvironmentAndSensorInAnyCulture()
         {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
             var energy = DaylightEnergy(SkyModel.ByTypeConstants(SkyModelType.ByName("CIE"), 100, 200, 300),
                 Analyze.Render.DateTime.ByDateInformation(14, 31, 2014, 20, 75, -3, 8));
+            Thread.CurrentThread.CurrentCulture = culture;
 
             Assert.Equal("0 0 1", energy.Sensor.BottomLeft);
-            Assert.Equal("10 0 1", energy.Sensor.BottomRight);
+            Assert.Equal("10.5 0 1", energy.Sensor.BottomRight);
             Assert.Equal("0 20 1", energy.Sensor.TopLeft);
             var sky = energy.Environments[0].SkyModel;
             Assert.Equal(new object[] { "CIE", 100.0, 200.0, 300.0 }, new object[] { sky.Type, sky.DHI, sky.DNI, sky.GHI });

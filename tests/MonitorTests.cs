@@ -33,7 +33,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// One test, since the monitors' shared timer ticks on the thread that first made a monitor.
+        /// One test of both submission paths; each monitor's timer ticks on the thread that made it.
         /// </summary>
         [Fact]
         public void MonitoredSubmissionsEndInTheMonitor()

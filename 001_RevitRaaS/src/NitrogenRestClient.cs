@@ -101,7 +101,7 @@ namespace RevitRaaS
             Stream fileStream = new FileStream(file, FileMode.Open, FileAccess.Read);
             string filename = Path.GetFileName(file);
             string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n\r\n";
-            AddFileToMultiPartBody(requestWriter, boundaryLine, headerTemplate, 
+            AddFileToMultiPartBody(requestWriter, "\r\n--" + boundaryString + "--\r\n", headerTemplate, 
                 filename, fileStream);
            
             req.ContentLength = memoryStream.Length;
@@ -193,7 +193,7 @@ namespace RevitRaaS
         private static void AddFileToMultiPartBody(BinaryWriter requestWriter, 
             string boundaryLine, string headerTemplate, string filename, Stream stream)
         {
-            string mimeType = "application/octetstream";
+            string mimeType = "application/octet-stream";
           
             string header = string.Format(CultureInfo.InvariantCulture,
                 headerTemplate, "file", filename, mimeType);

@@ -33,7 +33,7 @@ namespace RevitRaaS
         { 
             get
             {
-                return this.Application.ActiveUIDocument.Document;
+                return this.Application.ActiveUIDocument?.Document;
             } 
         }
 
@@ -54,13 +54,14 @@ namespace RevitRaaS
         public RaaSClient(UIApplication revitUIApplication)
         {
             AppDomain myDomain = AppDomain.CurrentDomain;
-            // The handler is attached on every construction, so each new RaaSClient adds another
-            // subscription to the AppDomain.
+            // The handler is static and is removed before it is attached, so the AppDomain holds one
+            // subscription however many RaaSClients are made.
+            myDomain.AssemblyResolve -= new ResolveEventHandler(ResolveAssemblies);
             myDomain.AssemblyResolve += new ResolveEventHandler(ResolveAssemblies);            
             this.Application = revitUIApplication;
         }
 
-        private System.Reflection.Assembly ResolveAssemblies(object sender, ResolveEventArgs args)
+        private static System.Reflection.Assembly ResolveAssemblies(object sender, ResolveEventArgs args)
         {
             // The folder of the assembly that defines XYZ is used as the base folder for the
             // lookups.
@@ -254,9 +255,8 @@ namespace RevitRaaS
 	            string outItemId;
 	            RenderServiceEntry.UploadFile(adService, spdPath, userId, out outItemId);
 	            string sceneUrl = NitrogenRestClient.GetStoredItemUrl(StorageItemType.File, "@me", "raas", userId, outItemId);
-	            // The folder URL is taken from the scene URL using path rules. On Windows,
-	            // Path.GetDirectoryName also rewrites '/' as '\' in the result.
-	            string folderUrl = Path.GetDirectoryName(sceneUrl);
+	            // The folder URL is the scene URL without its last segment.
+	            string folderUrl = sceneUrl.Substring(0, sceneUrl.LastIndexOf('/'));
 
 	            foreach (var rendering in header.Scenes[0].Renderings)
 	            {

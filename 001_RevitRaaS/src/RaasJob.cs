@@ -410,6 +410,7 @@ namespace RevitRaaS
           }
         }
       }
+      httpResponse.Close();
     }
 
     public void TryGetFullImage(Dispatcher dispatcher, string format)

@@ -102,10 +102,9 @@ namespace JobMonitor
         private long _numQueries = 0;
 
         /// <summary>
-        /// The timer is static, so every JobMonitor shares one interval and one set of Tick
-        /// handlers.
+        /// Each JobMonitor has its own timer and interval, ticking on the thread that made it.
         /// </summary>
-        private static DispatcherTimer timer = new DispatcherTimer();
+        private DispatcherTimer timer = new DispatcherTimer();
         private static readonly object MutEx = new object();
 
         public JobMonitor(Action<string> statusCallback = null, double pollInterval = 400)
@@ -138,6 +137,8 @@ namespace JobMonitor
             if (Jobs.Count > 0 && !Querying)
             {
                 Querying = true;
+                // The poll thread walks a copy, so jobs added or removed meanwhile never break it.
+                var jobs = new System.Collections.Generic.List<JobBase>(Jobs);
                 // Polling runs on a new thread so slow UpdateStatus calls never block the
                 // dispatcher that raises the ticks.
                 ThreadStart ts = delegate {
@@ -146,7 +147,7 @@ namespace JobMonitor
                     {
                         try
                         {
-                            foreach (JobBase job in Jobs)
+                            foreach (JobBase job in jobs)
                             {
                                 // Every job receives false as its update object.
                                 job.UpdateStatus(false, UIDispatcher, StatusCallback);

@@ -2,6 +2,7 @@
 namespace Analyze.Daylighting
 {
     using System.Collections.Generic;
+    using System.Globalization;
 
     using Analyze.Render;
 
@@ -89,11 +90,11 @@ namespace Analyze.Daylighting
         }
 
         /// <summary>
-        /// This uses the current culture. For example, 1.5 can become "1,5" in some locales.
+        /// Writes "X Y Z" in the invariant culture, so 1.5 stays "1.5" in every locale.
         /// </summary>
         private static string XYZToString(Point xyz)
         {
-            return xyz.X.ToString() + " " + xyz.Y.ToString() + " " + xyz.Z.ToString();
+            return xyz.X.ToString(CultureInfo.InvariantCulture) + " " + xyz.Y.ToString(CultureInfo.InvariantCulture) + " " + xyz.Z.ToString(CultureInfo.InvariantCulture);
         }
     }
 }

@@ -303,7 +303,7 @@ namespace Analyze.Daylighting
 
         public override string ToString()
         {
-            return string.Format("DaylightingData (XResolution = {0}, YResolution = {1}))", XResolution, YResolution);
+            return string.Format("DaylightingData (XResolution = {0}, YResolution = {1})", XResolution, YResolution);
         }
     }
 }

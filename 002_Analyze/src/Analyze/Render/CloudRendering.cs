@@ -116,7 +116,7 @@ namespace Analyze.Render
             renderHeader.Scenes[0].Renderings = renders;
 
             var spdFile = spdRemoteUrl;
-            var spdDirectory = Path.GetDirectoryName(spdFile);
+            var spdDirectory = spdFile.Substring(0, spdFile.LastIndexOf('/'));
             foreach (var render in renderHeader.Scenes[0].Renderings)
             {
                 render.ImageInfo.Storage.StorageFolderUrl = spdDirectory;

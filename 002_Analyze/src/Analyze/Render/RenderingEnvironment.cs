@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows.Controls;
 using System.Windows;
 
@@ -18,17 +19,16 @@ namespace Analyze.Render
     public class RenderingEnvironment
     {
         /// <summary>
-        /// Location is written as "X Y", separated by a space. ToString uses the current culture,
-        /// so in some locales the coordinates are written with a comma as the decimal separator.
+        /// Location is written as "X Y", separated by a space, in the invariant culture like the time.
         /// </summary>
         public static RenderingEnvironment BySkyModelLocationDate(SkyModel skymodel, double gpsX,
             double gpsY, DateTime dateTime) 
         {
             return new RenderingEnvironment(new RevitRaaS.Environment()
             {
-                Location = gpsX.ToString() + " " + gpsY.ToString(),
+                Location = gpsX.ToString(CultureInfo.InvariantCulture) + " " + gpsY.ToString(CultureInfo.InvariantCulture),
                 SkyModel = skymodel.InternalSkyModel,
-                Time = dateTime.InternalDateTime.ToString("yyyy-MM-dd HH:mm:ss")
+                Time = dateTime.InternalDateTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
             });
         }
 
