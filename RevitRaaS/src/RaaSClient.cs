@@ -65,37 +65,37 @@ namespace RevitRaaS
         {
             // The folder of the assembly that defines XYZ is used as the base folder for the
             // lookups.
-            var installFolder = System.Reflection.Assembly.GetAssembly(typeof(XYZ));
-            if (installFolder == null) return null;
+            var apiAssembly = System.Reflection.Assembly.GetAssembly(typeof(XYZ));
+            if (apiAssembly == null) return null;
 
-            var pathToAddIn = Path.GetDirectoryName(installFolder.Location);
+            var pathToAddIn = Path.GetDirectoryName(apiAssembly.Location);
             if (string.IsNullOrEmpty(pathToAddIn)) return null;
 
-            string spdPath;
+            string assemblyPath;
             if (args.Name.Contains("SPDExporter"))
             {
-                spdPath = Path.Combine(pathToAddIn, @"AddIns\RaaSForRevit\SPDExporter.dll");
-                return System.Reflection.Assembly.LoadFrom(spdPath);
+                assemblyPath = Path.Combine(pathToAddIn, @"AddIns\RaaSForRevit\SPDExporter.dll");
+                return System.Reflection.Assembly.LoadFrom(assemblyPath);
             }
 
             if (args.Name.Contains("NeonRenderingServiceAPI"))
             {
-                spdPath = Path.Combine(pathToAddIn, @"AddIns\RaaSForRevit\NeonRenderingServiceAPI.dll");
-                return System.Reflection.Assembly.LoadFrom(spdPath);
+                assemblyPath = Path.Combine(pathToAddIn, @"AddIns\RaaSForRevit\NeonRenderingServiceAPI.dll");
+                return System.Reflection.Assembly.LoadFrom(assemblyPath);
             }
 
             // UIFrameworkServices is checked before UIFramework because its name contains
             // "UIFramework". Swapping these two checks would load the wrong DLL.
             if (args.Name.Contains("UIFrameworkServices"))
             {
-                spdPath = Path.Combine(pathToAddIn, "UIFrameworkServices.dll");
-                return System.Reflection.Assembly.LoadFrom(spdPath);
+                assemblyPath = Path.Combine(pathToAddIn, "UIFrameworkServices.dll");
+                return System.Reflection.Assembly.LoadFrom(assemblyPath);
             }
 
             if (args.Name.Contains("UIFramework"))
             {
-                spdPath = Path.Combine(pathToAddIn, "UIFramework.dll");
-                return System.Reflection.Assembly.LoadFrom(spdPath);
+                assemblyPath = Path.Combine(pathToAddIn, "UIFramework.dll");
+                return System.Reflection.Assembly.LoadFrom(assemblyPath);
             }
 
             // Returning null lets the runtime's normal resolution failure continue for assemblies
@@ -235,8 +235,8 @@ namespace RevitRaaS
                 // The job type comes from whether the rendering has Energy info: Energy when it is
                 // present, Render otherwise. Jobs are created before the upload, so if the upload
                 // fails there is still something to mark as an error.
-                submittedJobs.AddRange(header.Scenes[0].Renderings.Select(jobpair => new RaasJob(jobpair.ImageInfo.Render.RenderCameraName, "", 
-                    jobpair.ImageInfo.Energy != null ? RaasJob.JobType.Daylighting : RaasJob.JobType.Rendering, header, monitor)
+                submittedJobs.AddRange(header.Scenes[0].Renderings.Select(rendering => new RaasJob(rendering.ImageInfo.Render.RenderCameraName, "", 
+                    rendering.ImageInfo.Energy != null ? RaasJob.JobType.Daylighting : RaasJob.JobType.Rendering, header, monitor)
                     {                    
                         CurrentCompletionState =  JobMonitor.JobBase.CompletionState.Initializing,
                         Progress = 0.0f,
@@ -358,20 +358,20 @@ namespace RevitRaaS
             // must already be set. Id pairing is by position, the same as in
             // UploadAndSubmitRender.
             var submittedJobs = header.Scenes[0].Renderings
-                .Select(jobpair => new RaasJob(jobpair.ImageInfo.Render.RenderCameraName,"", jobpair.ImageInfo.Energy != null ? RaasJob.JobType.Daylighting : RaasJob.JobType.Rendering, header, null)
+                .Select(rendering => new RaasJob(rendering.ImageInfo.Render.RenderCameraName,"", rendering.ImageInfo.Energy != null ? RaasJob.JobType.Daylighting : RaasJob.JobType.Rendering, header, null)
                     {                    
                         CurrentCompletionState =  JobMonitor.JobBase.CompletionState.Initializing,
                         Progress = 0.0f,
                     })
                 .ToList();
 
-            List<JobIdNamePair> jl = new List<JobIdNamePair>();
-            RenderServiceEntry.SubmitRenderRequest(adService, JSONHelper.ToJson(header), out jl);
+            List<JobIdNamePair> jobList = new List<JobIdNamePair>();
+            RenderServiceEntry.SubmitRenderRequest(adService, JSONHelper.ToJson(header), out jobList);
             RenderServiceEntry.EmailNotification(header.UserInfo.UserId, notifyUserByEmail);
             
             for (int i = 0; i < submittedJobs.Count; i++)
             {
-                submittedJobs[i].Id = jl[i].id;
+                submittedJobs[i].Id = jobList[i].id;
                 submittedJobs[i].CurrentCompletionState = JobMonitor.JobBase.CompletionState.Scheduled;
             }
             

@@ -277,11 +277,11 @@ namespace RevitRaaS
           {
             // Prefer the full image URL and fall back to the thumbnail when the output map has no
             // usable "Image" entry.
-            string brurl = "";
-            renderResp.renderings[0].Storage.Output.TryGetValue("Image", out brurl);
-            if (string.IsNullOrEmpty(brurl))
-              renderResp.renderings[0].Storage.Output.TryGetValue("Thumbnail", out brurl);
-            FullImageRemoteUrl = brurl;
+            string imageUrl = "";
+            renderResp.renderings[0].Storage.Output.TryGetValue("Image", out imageUrl);
+            if (string.IsNullOrEmpty(imageUrl))
+              renderResp.renderings[0].Storage.Output.TryGetValue("Thumbnail", out imageUrl);
+            FullImageRemoteUrl = imageUrl;
           }
 
           Progress = currentProgress;
