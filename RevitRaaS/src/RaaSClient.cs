@@ -170,7 +170,7 @@ namespace RevitRaaS
                 var events = string.Empty;
                 // A nonzero return code, any exception, or a missing output file all produce the
                 // same error result.
-                export3DViewsResult = (int)SPDExporter.Export3dViews(pathToSPDFile, spdViewIds, ref materialPresets, ref events);
+                export3DViewsResult = SPDExporter.Export3dViews(pathToSPDFile, spdViewIds, ref materialPresets, ref events);
             }
             catch (Exception)
             {
@@ -205,8 +205,7 @@ namespace RevitRaaS
 
         public RenderPrice GetCost(RenderHeader header)
         {
-            var price = RenderServiceEntry.GetRenderPrice(adService, JSONHelper.ToJson(header));
-            return price;
+            return RenderServiceEntry.GetRenderPrice(adService, JSONHelper.ToJson(header));
         }
 
         /// <summary>
@@ -387,8 +386,7 @@ namespace RevitRaaS
             string outItemId;
             RenderServiceEntry.UploadFile(adService, localSpdPath, userId, out outItemId);
 
-            var spdUrl = NitrogenRestClient.GetStoredItemUrl(StorageItemType.File, "@me", "raas", userId, outItemId);
-            return spdUrl;
+            return NitrogenRestClient.GetStoredItemUrl(StorageItemType.File, "@me", "raas", userId, outItemId);
         }
 
         /// <summary>
@@ -398,7 +396,7 @@ namespace RevitRaaS
         public List<RaasJob> AwaitSubmittedJobs(List<RaasJob> submittedJobs, double maxWaitInSeconds, Func<bool> cancelCallback = null, Action<string> statusCallback = null)
         {
             // wait for completion...
-            long sleepTimeInMilliseconds = 1000;
+            int sleepTimeInMilliseconds = 1000;
             // The loop counter advances once per poll and each poll sleeps for one second, so
             // maxWaitInSeconds is only an approximate limit. The time spent in UpdateStatus is
             // added on top, and a fractional value such as 2.5 gives three polls. When the wait
@@ -422,9 +420,7 @@ namespace RevitRaaS
 
                 if (cancelCallback != null)
                 {
-                    var shouldCancel = cancelCallback();
-
-                    if (shouldCancel)
+                    if (cancelCallback())
                     {
                         // Once cancellation is requested, this method always throws. The message
                         // only tells the caller whether every job actually reached Cancelled.
@@ -440,7 +436,7 @@ namespace RevitRaaS
                     }
                 }
 
-                Thread.Sleep((Int32)sleepTimeInMilliseconds);
+                Thread.Sleep(sleepTimeInMilliseconds);
             }
             return submittedJobs;
         }

@@ -418,9 +418,7 @@ namespace RevitRaaS
       // update the user interface to reflect downloading
       ExecuteAsyncIfPossible(() => { CurrentCompletionState = CompletionState.Downloading; Progress = 0.0f; }, dispatcher);
 
-      string deliveryFolder = DeliveryFolder;
-
-      string raasFolder = System.IO.Path.Combine(deliveryFolder, "RaaS");
+      string raasFolder = System.IO.Path.Combine(DeliveryFolder, "RaaS");
 
       try
       {

@@ -136,8 +136,7 @@ namespace Analyze.Daylighting
             {
                 for (int x = 0; x < xres; x++)
                 {
-                    Illuminance il = new Illuminance(data.Data[y, x, 0], data.Data[y, x, 1], data.Data[y, x, 2]);
-                    yield return il;
+                    yield return new Illuminance(data.Data[y, x, 0], data.Data[y, x, 1], data.Data[y, x, 2]);
                 }
             }
         }
@@ -172,12 +171,11 @@ namespace Analyze.Daylighting
                     // with the default 60000 gives (int)127.5 = 127. Only the upper bound is
                     // clamped, so a negative value or a clamp of zero or below is not guarded here
                     // as it is in ToImage.
-                    Color c = Color.ByARGB(
+                    yield return Color.ByARGB(
                         255,
                         Math.Min(255, (int)(255.0 * (data.Data[y, x, 0] / clamp))),
                         Math.Min(255, (int)(255.0 * (data.Data[y, x, 1] / clamp))),
                         Math.Min(255, (int)(255.0 * (data.Data[y, x, 2] / clamp))));
-                    yield return c;
                 }
             }
         }
@@ -209,9 +207,9 @@ namespace Analyze.Daylighting
                     // The normals come from the same plane and grid order as the illuminance
                     // values, so the nth vector pairs with the nth Illuminance.
                     yield return Vector.ByCoordinates(
-                        (double)data.Data[y, x, 0],
-                        (double)data.Data[y, x, 1],
-                        (double)data.Data[y, x, 2]);
+                        data.Data[y, x, 0],
+                        data.Data[y, x, 1],
+                        data.Data[y, x, 2]);
                 }
             }
         }
@@ -242,9 +240,9 @@ namespace Analyze.Daylighting
                     // Positions follow the same row-major order, so Points, Normals, Colors and
                     // IlluminanceValues line up index for index.
                     yield return Autodesk.DesignScript.Geometry.Point.ByCoordinates(
-                        (double)data.Data[y, x, 0],
-                        (double)data.Data[y, x, 1],
-                        (double)data.Data[y, x, 2]);
+                        data.Data[y, x, 0],
+                        data.Data[y, x, 1],
+                        data.Data[y, x, 2]);
                 }
             }
         }
@@ -284,9 +282,9 @@ namespace Analyze.Daylighting
             // once per cell, which is slow on large grids but keeps the row and column mapping
             // direct.
             var bitmap = new Bitmap((int)xres, (int)yres);
-            for (int y = 0; y < (int)yres; y++)
+            for (int y = 0; y < yres; y++)
             {
-                for (int x = 0; x < (int)xres; x++)
+                for (int x = 0; x < xres; x++)
                 {
                     // The three-argument FromArgb overload makes every pixel fully opaque,
                     // matching the alpha of 255 used in Colors.

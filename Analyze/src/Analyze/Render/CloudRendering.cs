@@ -32,7 +32,7 @@ namespace Analyze.Render
             IEnumerable<AbstractCloudRenderingJob> renderJobs, 
             bool emailMe)
         {
-            var renderFile = uploadedData.RemoteFileName; var emailFlag = emailMe;
+            var renderFile = uploadedData.RemoteFileName;
             ConfirmLogin(Core.Client);
 
             var header = BuildRenderHeader(Core.Client, renderFile, renderJobs, emailMe);
@@ -41,7 +41,7 @@ namespace Analyze.Render
             ConfirmCloudCredits(Core.Client, header);
 
             var submitted_jobs =
-                Core.Client.SubmitRender(renderFile, header, emailFlag);
+                Core.Client.SubmitRender(renderFile, header, emailMe);
 
             // wait for processing. This line will block until all submitted jobs
             // have completed.
@@ -115,13 +115,12 @@ namespace Analyze.Render
 
             renderHeader.Scenes[0].Renderings = renders;
 
-            var spdFile = spdRemoteUrl;
-            var spdDirectory = spdFile.Substring(0, spdFile.LastIndexOf('/'));
+            var spdDirectory = spdRemoteUrl.Substring(0, spdRemoteUrl.LastIndexOf('/'));
             foreach (var render in renderHeader.Scenes[0].Renderings)
             {
                 render.ImageInfo.Storage.StorageFolderUrl = spdDirectory;
             }
-            renderHeader.Scenes[0].SceneInfo.FileUri = spdFile;
+            renderHeader.Scenes[0].SceneInfo.FileUri = spdRemoteUrl;
             
 
             return renderHeader;

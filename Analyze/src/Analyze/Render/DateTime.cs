@@ -13,13 +13,12 @@ namespace Analyze.Render
             var fixedMonth = LimitToRange(month,1,12);
             // DaysInMonth throws if the year is outside 1 to 9999, since year is not clamped.
             var fixedDay = LimitToRange(day, 1, System.DateTime.DaysInMonth(year, fixedMonth));
-            var fixedYear = year;
             // The offset is clamped to between -12 and 12 and added to the hour, then the total is
             // clamped. It does not roll over into another day: hour 20 with offset +8 gives 23.
             var fixedHour = LimitToRange(hour + LimitToRange(timezoneOffset,-12,12),0,23);
             var fixedMinute = LimitToRange(minute, 0, 59);
             var fixedSecond = LimitToRange(second, 0, 59);
-            return new DateTime(new System.DateTime(fixedYear, fixedMonth, fixedDay, fixedHour, fixedMinute, fixedSecond));
+            return new DateTime(new System.DateTime(year, fixedMonth, fixedDay, fixedHour, fixedMinute, fixedSecond));
         }
 
         [IsVisibleInDynamoLibrary(false)]
