@@ -55,7 +55,7 @@ namespace RevitRaaS
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url + parameters);
             req.Method = "POST";
             req.ContentLength = 0;
-            req.Headers.Add("x-ads-name", HttpUtility.UrlEncode(folderName));
+            req.Headers.Add(NitrogenConstants.X_ADS_NAME, HttpUtility.UrlEncode(folderName));
 
             if (metadata != null)
             {
@@ -127,7 +127,7 @@ namespace RevitRaaS
             //In a file uplad request, the response will include a header field
             //that points to the location of the folder where the file is stored.          
             WebHeaderCollection headers = response.Headers;
-            if (string.IsNullOrEmpty(headers.Get("x-ads-id")))
+            if (string.IsNullOrEmpty(headers.Get(NitrogenConstants.X_ADS_ID)))
             {
                 storageResponse.HasParent = false;
             }
@@ -796,15 +796,15 @@ namespace RevitRaaS
 
         internal StorageElement(NameValueCollection headers)
         {
-            this.Name = headers.Get("x-ads-name");
-            this.Id = headers.Get("x-ads-id");
-            this.Parent = headers.Get("x-ads-parentid");
-            this.ModifiedBy = headers.Get("x-ads-ownerid");
+            this.Name = headers.Get(NitrogenConstants.X_ADS_NAME);
+            this.Id = headers.Get(NitrogenConstants.X_ADS_ID);
+            this.Parent = headers.Get(NitrogenConstants.X_ADS_PARENTID);
+            this.ModifiedBy = headers.Get(NitrogenConstants.X_ADS_OWNERID);
             this.Attributes = new List<Attribute>();
 
             foreach (string key in headers.Keys)
             {
-                if(key.StartsWith("x-ads-meta"))
+                if(key.StartsWith(NitrogenConstants.X_ADS_META_PREFIX))
                 {
                     Attribute att = new Attribute();
                     att.name = key;

@@ -253,7 +253,7 @@ namespace RevitRaaS
                 RenderServiceEntry.UserStorageAuthentication(adService, out userId);
 	            string outItemId;
 	            RenderServiceEntry.UploadFile(adService, spdPath, userId, out outItemId);
-	            string sceneUrl = NitrogenRestClient.GetStoredItemUrl(StorageItemType.File, "@me", "raas", userId, outItemId);
+	            string sceneUrl = NitrogenRestClient.GetStoredItemUrl(StorageItemType.File, NitrogenConstants.ME_USER, NitrogenConstants.SERVICE, userId, outItemId);
 	            // The folder URL is the scene URL without its last segment.
 	            string folderUrl = sceneUrl.Substring(0, sceneUrl.LastIndexOf('/'));
 
@@ -386,7 +386,7 @@ namespace RevitRaaS
             string outItemId;
             RenderServiceEntry.UploadFile(adService, localSpdPath, userId, out outItemId);
 
-            return NitrogenRestClient.GetStoredItemUrl(StorageItemType.File, "@me", "raas", userId, outItemId);
+            return NitrogenRestClient.GetStoredItemUrl(StorageItemType.File, NitrogenConstants.ME_USER, NitrogenConstants.SERVICE, userId, outItemId);
         }
 
         /// <summary>

@@ -111,7 +111,7 @@ namespace RevitRaaS
             catch (WebException exception) when (exception.Response is HttpWebResponse refusal)
             {
                 string message = new StreamReader(refusal.GetResponseStream()).ReadToEnd();
-                if (refusal.StatusCode == (HttpStatusCode)402)
+                if (refusal.StatusCode == HttpStatusCode.PaymentRequired)
                 {
                     throw new QuotaUnavailableException(message);
                 }
