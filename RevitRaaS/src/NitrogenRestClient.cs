@@ -124,7 +124,7 @@ namespace RevitRaaS
         {
             StorageResponse storageResponse = new StorageResponse();
            
-            //In a file uplad request, the response will include a header field
+            //In a file upload request, the response will include a header field
             //that points to the location of the folder where the file is stored.          
             WebHeaderCollection headers = response.Headers;
             if (string.IsNullOrEmpty(headers.Get(NitrogenConstants.X_ADS_ID)))

@@ -280,7 +280,7 @@ namespace RevitRaaS
 
                 if (monitor != null)
                 {
-                    // if user passed in a job monitor we need to jump threads for for this stuff..
+                    // if user passed in a job monitor we need to jump threads for this stuff..
                     TryExecuteOnUIThread(() =>
                     {
                         // This runs through BeginInvoke, so the ids are set some time after this

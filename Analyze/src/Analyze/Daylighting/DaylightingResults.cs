@@ -9,7 +9,7 @@ using DSCore;
 using System.Collections.Generic; // For IEnumerable
 using System.IO; // For File
 
-// RaaS and SFD stuff
+// RaaS and SDF stuff
 using SDF;
 
 using Color = DSCore.Color;
@@ -251,7 +251,7 @@ namespace Analyze.Daylighting
         /// Give the current results a quick review using the Bitmap class
         /// </summary>
         /// <param name="clamp">The maximum value to consider.  Values over this will clamp
-        ///     to 255.  The default value of 60,000 lux (equivelnt to 250,000 lux*h/y in the Revit UI)
+        ///     to 255.  The default value of 60,000 lux (equivalent to 250,000 lux*h/y in the Revit UI)
         ///     is equivalent to an overcast northern sky.
         /// </param>
         public Bitmap ToImage(double clamp = 60000) 
